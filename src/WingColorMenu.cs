@@ -238,7 +238,7 @@ internal sealed class WingColorMenu
         var selectedMode = GUI.Toolbar(new Rect(16f, 43f, 336f, 25f), (int)activeMode, Modes, buttonStyle);
         // -1 means nothing is selected. Reselecting the current mode and choosing Sync while it
         // cannot run are both ignored.
-        if (selectedMode >= 0 && selectedMode != (int)activeMode && (canSync || selectedMode != (int)WingMode.GameToolsSync))
+        if (selectedMode >= 0 && selectedMode != (int)activeMode && (canSync || selectedMode != (int)WingMode.FollowGameTools))
         {
             mode.Value = (WingMode)selectedMode;
         }
@@ -304,7 +304,7 @@ internal sealed class WingColorMenu
         }
 
         // The synced colour is queried only in Sync mode.
-        var synced = activeMode == WingMode.GameToolsSync
+        var synced = activeMode == WingMode.FollowGameTools
             ? (WingPalette)gameTools.LocalColor()
             : WingPalette.ModeDefault;
         DrawActivePalette(clock, activeMode, WingColors.ResolveLocal(

@@ -12,7 +12,7 @@ internal static class WingColors
     /// Sync falls back to Always when it cannot run. The stored mode is left as chosen.
     /// </summary>
     internal static WingMode EffectiveMode(WingMode mode, bool canSync) =>
-        mode == WingMode.GameToolsSync && !canSync ? WingMode.Always : mode;
+        mode == WingMode.FollowGameTools && !canSync ? WingMode.Always : mode;
 
     /// <summary>
     /// Maps session-only palettes to ones that can be stored.
