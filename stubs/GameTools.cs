@@ -8,7 +8,6 @@ namespace GameTools;
 [BepInPlugin("zichen.gametools", "GameTools", "1.0.0")]
 public sealed class GameToolsPlugin : BaseUnityPlugin
 {
-    private static GameToolsPlugin instance;
     private static ConfigEntry<bool> _cfgThirdPersonEnabled;
     public static ConfigEntry<bool> WingsAlwaysShow;
     public static ConfigEntry<int> WingsColorIndex;
@@ -17,7 +16,6 @@ public sealed class GameToolsPlugin : BaseUnityPlugin
 
     private void Awake()
     {
-        instance = this;
         WindowOpen = false;
         WingsAlwaysShow = Config.Bind("Wings", "AlwaysShow", false, "Show global wings to everyone.");
         WingsColorIndex = Config.Bind("Wings", "ColorIndex", 0, "Global wing colour: 1 pink, 3 red/blue, else blue.");
@@ -29,5 +27,5 @@ public sealed class GameToolsPlugin : BaseUnityPlugin
     public static int GetWingsColorIndex() => WingsColorIndex.Value;
     public static bool IsWindowOpen() => WindowOpen;
     public static bool IsCosmeticsEnabled() => CosmeticsEnabled.Value;
-    public static void SaveRuntimeConfig() => instance.Config.Save();
+    public static void SaveRuntimeConfig() => _cfgThirdPersonEnabled.ConfigFile.Save();
 }

@@ -1,6 +1,6 @@
 // Stand-in for Photon PUN 2, not Photon: one client's view of a room with no network. The host sets
-// the room, the local and master players and the server clock; SetCustomProperties merges, deletes
-// keys set to null, and fails outside a room.
+// the room and the local and master players; the server clock follows Unity's; SetCustomProperties
+// merges, deletes keys set to null, and fails outside a room.
 using System.Collections.Generic;
 using ExitGames.Client.Photon;
 using Photon.Pun;
@@ -50,9 +50,7 @@ namespace Photon.Pun
         public static Player LocalPlayer { get; set; }
         public static Player MasterClient { get; set; }
         public static bool IsMasterClient => InRoom && MasterClient == LocalPlayer;
-        /// <summary>The server's clock, in milliseconds, when this client's clock read 0.</summary>
-        public static int ServerTimeOffset { get; set; }
-        public static int ServerTimestamp => unchecked(ServerTimeOffset + (int)(UnityEngine.Time.unscaledTime * 1000f));
+        public static int ServerTimestamp => (int)(UnityEngine.Time.unscaledTime * 1000f);
         public static double Time => (uint)ServerTimestamp / 1000.0;
     }
 

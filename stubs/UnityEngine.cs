@@ -159,7 +159,6 @@ namespace UnityEngine
 
         public static void Step(float deltaTime)
         {
-            Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             foreach (var behaviour in Live()) if (started.Add(behaviour)) Send(behaviour, "Start");
             foreach (var behaviour in Live()) Send(behaviour, "Update");
@@ -203,7 +202,6 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float unscaledTime => time;
-        public static float deltaTime { get; internal set; }
     }
 
     public enum KeyCode { None, F8, F10 }
