@@ -4,14 +4,11 @@ using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
 using ExitGames.Client.Photon;
-using HarmonyLib;
 using Photon.Pun;
 using Photon.Realtime;
-using BepInEx.Logging;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 namespace LanvaTor;
 

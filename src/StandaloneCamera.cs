@@ -2,7 +2,6 @@ using System.Reflection;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace LanvaTor;
 
@@ -93,7 +92,7 @@ internal sealed class StandaloneCamera(System.Func<PlayerAvatar> getAvatar, Manu
         var transform = camera.transform;
         var pivot = transform.position;
         // 2.2 m back and 0.45 m up: length √(4.84 + 0.2025) ≈ 2.25 m.
-        Vector3 direction = (-transform.forward * 2.2f + Vector3.up * 0.45f);
+        Vector3 direction = -transform.forward * 2.2f + Vector3.up * 0.45f;
         float distance = direction.magnitude;
         var unit = direction / distance;
         // Sphere radius 0.2 m, stopping 0.05 m short of any hit. Below 0.35 m the camera is left

@@ -305,7 +305,7 @@ internal sealed class WingColorMenu
 
         // The synced colour is queried only in Sync mode.
         var synced = activeMode == WingMode.FollowGameTools
-            ? (WingPalette)gameTools.LocalColor()
+            ? gameTools.LocalColor()
             : WingPalette.ModeDefault;
         DrawActivePalette(clock, activeMode, WingColors.ResolveLocal(
             activeMode, SelectedPalette, synced));
