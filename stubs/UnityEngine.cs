@@ -233,8 +233,6 @@ namespace UnityEngine
         public static bool visible { get; set; } = true;
     }
 
-    public static class Random { }
-
     public sealed class Camera : Behaviour
     {
         public static Camera main => EngineLoop.Behaviours.OfType<Camera>().FirstOrDefault(c => c.isActiveAndEnabled);
